@@ -4,11 +4,12 @@ cd "$(dirname "$0")/.." || exit 2
 root=$PWD host=$PWD/bin/MusicControlHost.exe passed=0 failed=0
 work=$(mktemp -d); trap 'rm -rf "$work"' EXIT
 check() { if [ "$2" = "$3" ]; then passed=$((passed + 1)); else failed=$((failed + 1)); printf 'FAIL %s\n  expected: %s\n  got:      %s\n' "$1" "$3" "$2"; fi; }
-# Mandarin speech at -s 150 with 1 s of silence after it, as 16 kHz mono 16-bit raw PCM.
-say() { espeak-ng -v cmn -s 150 --stdout "$1" | sox -t wav - -t raw -r 16000 -c 1 -b 16 -e signed-integer -L "$work/$2" pad 0 1; }
+# Mandarin speech at -s 150 with 1 s of silence after it (or as many seconds as $3 says), as 16 kHz
+# mono 16-bit raw PCM.
+say() { espeak-ng -v cmn -s 150 --stdout "$1" | sox -t wav - -t raw -r 16000 -c 1 -b 16 -e signed-integer -L "$work/$2" pad 0 "${3-1}"; }
 decode() { base64 -w0 "$work/$1" | mono "$host" decode; echo "exit $?"; }
 commands() { grep -F '"command"'; }
-say 下一首 next.raw; say 暂停音乐 pause.raw; say 别暂停音乐 negated.raw; say 今天天气很好 weather.raw
+say 下一首 next.raw; say 暂停音乐 pause.raw; say 别暂停音乐 negated.raw; say 今天天气很好 weather.raw; say 下一首 unpadded.raw 0
 cat "$work/next.raw" "$work/pause.raw" > "$work/both.raw"
 
 out=$(printf '上一首\n请 下 一 首\n暂停音乐。\n继续 音乐\n播放音乐\nhello\n\n' | mono "$host" parse; echo "exit $?")
@@ -18,6 +19,8 @@ check "probe" "$(env -u MICROPHONE mono "$host" probe)" '{"event":"probe","awake
 
 out=$(decode both.raw)
 check "decode: two phrases, one command within the gap" "$(grep -c '"diagnostic"' <<<"$out") $(commands <<<"$out")" '2 {"event":"command","action":"next"}'
+out=$(decode unpadded.raw)
+check "decode: no silence after the last phrase" "$(grep -c '"diagnostic"' <<<"$out") $(commands <<<"$out")" '1 {"event":"command","action":"next"}'
 out=$(decode negated.raw)
 check "decode: negation" "$(grep -o '"narrow":"[^"]*"' <<<"$out") $(commands <<<"$out")" '"narrow":"请 暂停 音乐" '
 out=$(decode weather.raw)

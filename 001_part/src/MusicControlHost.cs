@@ -132,7 +132,7 @@ static class MusicControlHost {
         Candidates = next;
     }
     private static void Reset() { vosk_recognizer_reset(Narrow); vosk_recognizer_reset(Open); OpenText = ""; Candidates = new List<string> { "" }; Frames = 0; }
-    private static void Feed(byte[] bytes, int n) {
+    private static void Feed(byte[] bytes, int n, bool end = false) {
         Frames += n;
         // The open recognizer goes first so a segment it closes on this chunk is already in
         // Candidates when the narrow result is judged.
@@ -141,9 +141,12 @@ static class MusicControlHost {
         // Frames counts bytes, not samples: 16000 * 16 = 256000 bytes, 8 s at 32000 bytes/s. If
         // the narrow recognizer hears no whole phrase by then, both recognizers are cleared so
         // OpenText and Candidates stop growing.
-        if (!done) { if (Frames > 16000 * 16) Reset(); return; }
+        // At the end of the input no silence may follow the last phrase, so its final result is
+        // judged instead; an empty one means no phrase was left.
+        if (!done && !end) { if (Frames > 16000 * 16) Reset(); return; }
         double sum; int count;
-        string narrow = Result(vosk_recognizer_result(Narrow), out sum, out count);
+        string narrow = Result(done ? vosk_recognizer_result(Narrow) : vosk_recognizer_final_result(Narrow), out sum, out count);
+        if (!done && narrow == "") return;
         string action = Parse(narrow);
         // Mean word confidence; no words gives 0, which fails the 0.9 bar. Example: 0.95 and 0.85
         // average to 0.9 and pass.
@@ -254,7 +257,7 @@ static class MusicControlHost {
                 byte[] wave = Convert.FromBase64String(Console.ReadLine());
                 // 16000 * 2 * 30 = 960000 bytes, 30 s of audio.
                 if (wave.Length > 16000 * 2 * 30) throw new IOException("input-too-long");
-                for (int offset = 0; offset < wave.Length; offset += 3200) { var data = new byte[Math.Min(3200, wave.Length - offset)]; Array.Copy(wave, offset, data, 0, data.Length); Feed(data, data.Length); }
+                for (int offset = 0; offset < wave.Length; offset += 3200) { var data = new byte[Math.Min(3200, wave.Length - offset)]; Array.Copy(wave, offset, data, 0, data.Length); Feed(data, data.Length, offset + data.Length == wave.Length); }
                 return 0;
             }
             new Thread(delegate() {

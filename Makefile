@@ -3,11 +3,11 @@ SOX_RAW = -t raw -r 16000 -c 1 -b 16 -e signed-integer -L
 
 all: bin/MusicControlHost.exe bin/SpeechHost.exe bin/libvosk.so bin/libwinmm.so bin/model/phrases.txt
 
-bin/MusicControlHost.exe: 001_part/MusicControlHost.csproj 001_part/src/MusicControlHost.cs
-	dotnet build 001_part/MusicControlHost.csproj
+bin/MusicControlHost.exe: MusicControlHost/MusicControlHost.csproj MusicControlHost/src/MusicControlHost.cs
+	dotnet build MusicControlHost/MusicControlHost.csproj
 
-bin/SpeechHost.exe: 002_part/SpeechHost.csproj 002_part/src/SpeechHost.cs
-	dotnet build 002_part/SpeechHost.csproj
+bin/SpeechHost.exe: SpeechHost/SpeechHost.csproj SpeechHost/src/SpeechHost.cs
+	dotnet build SpeechHost/SpeechHost.csproj
 
 bin/libvosk.so: stubs/vosk.c
 	mkdir -p bin && gcc -O2 -shared -fPIC -o $@ $< -lm

@@ -24,9 +24,8 @@ public static class SpeechHost
         try
         {
             var request = Console.ReadLine();
-            // This cap matches MaxJsonLength. A valid clip encodes to about 640060 Base64
-            // characters.
-            if (request == null || request.Length > 800000) throw new ArgumentException("Invalid audio request.");
+            // A valid clip encodes to about 640060 Base64 characters.
+            if (request == null || request.Length > Json.MaxJsonLength) throw new ArgumentException("Invalid audio request.");
             var parsed = Json.Deserialize<Dictionary<string, object>>(request);
             if (!parsed.ContainsKey("audio") || !(parsed["audio"] is string)) throw new ArgumentException("Missing audio.");
             var audio = Convert.FromBase64String((string)parsed["audio"]);

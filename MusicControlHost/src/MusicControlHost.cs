@@ -22,7 +22,7 @@ static class MusicControlHost {
     private static IntPtr Model = IntPtr.Zero, Narrow = IntPtr.Zero, Open = IntPtr.Zero;
     private static string OpenText = "";
     private static List<string> Candidates = new List<string> { "" };
-    private static int Frames = 0;
+    private static int BytesFed = 0;
     private const string Grammar = "[\"上 一 首\",\"下 一 首\",\"暂停 音乐\",\"播放 音乐\",\"继续 音乐\",\"请 上 一 首\",\"请 下 一 首\",\"请 暂停 音乐\",\"请 播放 音乐\",\"[unk]\"]";
     /// <summary>
     /// Pack = 2 gives the 18-byte WAVEFORMATEX layout winmm expects.
@@ -131,19 +131,19 @@ static class MusicControlHost {
                 if (next.Count < 25) next.Add(left + right);
         Candidates = next;
     }
-    private static void Reset() { vosk_recognizer_reset(Narrow); vosk_recognizer_reset(Open); OpenText = ""; Candidates = new List<string> { "" }; Frames = 0; }
+    private static void Reset() { vosk_recognizer_reset(Narrow); vosk_recognizer_reset(Open); OpenText = ""; Candidates = new List<string> { "" }; BytesFed = 0; }
     private static void Feed(byte[] bytes, int n, bool end = false) {
-        Frames += n;
+        BytesFed += n;
         // The open recognizer goes first so a segment it closes on this chunk is already in
         // Candidates when the narrow result is judged.
         if (vosk_recognizer_accept_waveform(Open, bytes, n) != 0) AppendOpen(vosk_recognizer_result(Open));
         bool done = vosk_recognizer_accept_waveform(Narrow, bytes, n) != 0;
-        // Frames counts bytes, not samples: 16000 * 16 = 256000 bytes, 8 s at 32000 bytes/s. If
+        // 16000 * 16 = 256000 bytes is 8 s at 32000 bytes/s. If
         // the narrow recognizer hears no whole phrase by then, both recognizers are cleared so
         // OpenText and Candidates stop growing.
         // At the end of the input no silence may follow the last phrase, so its final result is
         // judged instead; an empty one means no phrase was left.
-        if (!done && !end) { if (Frames > 16000 * 16) Reset(); return; }
+        if (!done && !end) { if (BytesFed > 16000 * 16) Reset(); return; }
         double sum; int count;
         string narrow = Result(done ? vosk_recognizer_result(Narrow) : vosk_recognizer_final_result(Narrow), out sum, out count);
         if (!done && narrow == "") return;
